@@ -10,7 +10,8 @@ namespace PH1000.Services
     {
         public static readonly string[] ChargerWorkstate = Texts(8, "Charger work state {0}");
         public static readonly string[] WorkState = Texts(8, "Inverter work state {0}");
-        public static readonly string[] InvErrorMessage1 = Texts(16, "Inverter error bit {0},");
+        public static readonly string[] InvErrorMessage1 = Texts(16, "Inverter error 1 bit {0},");
+        public static readonly string[] InvErrorMessage2 = Texts(16, "Inverter error 2 bit {0},");
         public static readonly string[] InvWarningMessage1 = Texts(16, "Inverter warning bit {0},");
 
         private static string[] Texts(int count, string format)

@@ -268,9 +268,9 @@ namespace PH1000.Services
                 ph1000Model.TotalSellEnergy = (Convert.ToInt16(parts7[50], 16) * 1000 + Convert.ToInt16(parts7[51], 16) * 0.1).ToString(CultureInfo.InvariantCulture) + " KWH";
                 ph1000Model.TotalGenerateEnergy = (Convert.ToInt16(parts7[56], 16) * 1000 + Convert.ToInt16(parts7[57], 16) * 0.1).ToString(CultureInfo.InvariantCulture) + " KWH";
 
-                // Both error registers are decoded against the same bit table, and their texts are
+                // Each error register is decoded against its own bit table, and their texts are
                 // joined in register order.
-                ph1000Model.ErrorMessage = StringOperater.Insstance.AnalyBitMessage(parts7[60], PH1000Parse.InvErrorMessage1) + StringOperater.Insstance.AnalyBitMessage(parts7[61], PH1000Parse.InvErrorMessage1);
+                ph1000Model.ErrorMessage = StringOperater.Insstance.AnalyBitMessage(parts7[60], PH1000Parse.InvErrorMessage1) + StringOperater.Insstance.AnalyBitMessage(parts7[61], PH1000Parse.InvErrorMessage2);
                 ph1000Model.WarningMessage = StringOperater.Insstance.AnalyBitMessage(parts7[64], PH1000Parse.InvWarningMessage1);
 
                 #endregion
@@ -345,8 +345,8 @@ namespace PH1000.Services
                 {
                     return $"command is null";
                 }
-                // Commands go out at 19200 baud, unlike the 9600 used for polling.
-                using (var sp = new SerialPort(portName, 19200) { RtsEnable = true })
+                // Commands go out at the 9600 baud used for polling.
+                using (var sp = new SerialPort(portName, 9600) { RtsEnable = true })
                 {
                     if (!sp.IsOpen)
                     {

@@ -78,7 +78,7 @@ namespace PH1000.Tests
             Assert.Equal("800 W", model.PvPower);
             Assert.Equal("Value 99 Out of Range,", model.WorkState);
             Assert.Equal("2010 KWH", model.TotalRechargeEnergy);
-            Assert.Equal("Inverter error bit 0,Inverter error bit 2,Inverter error bit 15,", model.ErrorMessage);
+            Assert.Equal("Inverter error 1 bit 0,Inverter error 1 bit 2,Inverter error 2 bit 15,", model.ErrorMessage);
             Assert.Equal("Inverter warning bit 1,", model.WarningMessage);
             Assert.Equal("1.5 KWH", model.DailySellEnergy);
         }

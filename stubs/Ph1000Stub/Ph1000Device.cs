@@ -21,6 +21,10 @@ namespace PH1000.Stub
         /// The unit ids that answer; a frame for any other gets no answer, as on a bus.
         /// </summary>
         public readonly HashSet<byte> Units = new HashSet<byte> { 1, 5 };
+        /// <summary>
+        /// The device's line speed, termios B9600; a frame sent at another speed arrives garbled.
+        /// </summary>
+        private const int B9600 = 13;
         private readonly int _master;
         private readonly int _slave;
 
@@ -96,7 +100,8 @@ namespace PH1000.Stub
         private byte[] Answer(byte[] frame)
         {
             var n = frame.Length;
-            if (n < 8 || Crc(frame, n - 2) != (frame[n - 2] | frame[n - 1] << 8) || !Units.Contains(frame[0]))
+            var termios = new byte[64];
+            if (n < 8 || tcgetattr(_slave, termios) != 0 || cfgetospeed(termios) != B9600 || Crc(frame, n - 2) != (frame[n - 2] | frame[n - 1] << 8) || !Units.Contains(frame[0]))
             {
                 return null;
             }
@@ -156,5 +161,11 @@ namespace PH1000.Stub
 
         [DllImport("libc")]
         private static extern int tcflush(int fd, int queue);
+
+        [DllImport("libc")]
+        private static extern int tcgetattr(int fd, byte[] termios);
+
+        [DllImport("libc")]
+        private static extern int cfgetospeed(byte[] termios);
     }
 }
