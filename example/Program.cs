@@ -26,7 +26,7 @@ namespace PH1000.Example
             }
             if (args.Length > 0)
             {
-                var command = StringOperater.Insstance.GenerateCRCB(string.Join(" ", args));
+                var command = StringOperater.Instance.GenerateCRCB(string.Join(" ", args));
                 Console.WriteLine($"Answer: {Ph1000ComSer.WriteCommand(port, BitConverter.ToString(command).Replace("-", " "))}");
             }
         }

@@ -18,15 +18,15 @@ namespace PH1000.Services
         /// count, and a CRC is appended. The station ids are put in as two hex digits when the type
         /// is first used, so changing ChargerId or InverterId later does not rebuild these frames.
         /// </summary>
-        private static readonly byte[] ScanStr = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
-        private static readonly byte[] Bytes1 = StringOperater.Insstance.GenerateCRCB($"{ChargerId:X2} 03 27 75 00 0B");
-        private static readonly byte[] Bytes2 = StringOperater.Insstance.GenerateCRCB($"{ChargerId:X2} 03 3B 61 00 09");
-        private static readonly byte[] Bytes3 = StringOperater.Insstance.GenerateCRCB($"{ChargerId:X2} 03 3F 5E 00 0A");
-        private static readonly byte[] Bytes4 = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
-        private static readonly byte[] Bytes5 = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 4E 8A 00 23");
-        private static readonly byte[] Bytes6 = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 4E C1 00 2F");
-        private static readonly byte[] Bytes7 = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 62 71 00 42");
-        private static readonly byte[] Bytes8 = StringOperater.Insstance.GenerateCRCB($"{InverterId:X2} 03 62 F1 00 04");
+        private static readonly byte[] ScanStr = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
+        private static readonly byte[] Bytes1 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 27 75 00 0B");
+        private static readonly byte[] Bytes2 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 3B 61 00 09");
+        private static readonly byte[] Bytes3 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 3F 5E 00 0A");
+        private static readonly byte[] Bytes4 = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
+        private static readonly byte[] Bytes5 = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E 8A 00 23");
+        private static readonly byte[] Bytes6 = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E C1 00 2F");
+        private static readonly byte[] Bytes7 = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 62 71 00 42");
+        private static readonly byte[] Bytes8 = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 62 F1 00 04");
         private static bool _readAll = true;
         #region Scan Port
 
@@ -270,8 +270,8 @@ namespace PH1000.Services
 
                 // Each error register is decoded against its own bit table, and their texts are
                 // joined in register order.
-                ph1000Model.ErrorMessage = StringOperater.Insstance.AnalyBitMessage(parts7[60], PH1000Parse.InvErrorMessage1) + StringOperater.Insstance.AnalyBitMessage(parts7[61], PH1000Parse.InvErrorMessage2);
-                ph1000Model.WarningMessage = StringOperater.Insstance.AnalyBitMessage(parts7[64], PH1000Parse.InvWarningMessage1);
+                ph1000Model.ErrorMessage = StringOperater.Instance.AnalyBitMessage(parts7[60], PH1000Parse.InvErrorMessage1) + StringOperater.Instance.AnalyBitMessage(parts7[61], PH1000Parse.InvErrorMessage2);
+                ph1000Model.WarningMessage = StringOperater.Instance.AnalyBitMessage(parts7[64], PH1000Parse.InvWarningMessage1);
 
                 #endregion
 
@@ -327,7 +327,7 @@ namespace PH1000.Services
             // before the wait, so only that many bytes are read.
             Thread.Sleep(100);
             sp.Read(result, 0, result.Length);
-            return StringOperater.Insstance.OriginalBytesToDataArray(result, dataLength);
+            return StringOperater.Instance.OriginalBytesToDataArray(result, dataLength);
         }
         #endregion
         #region command
@@ -353,7 +353,7 @@ namespace PH1000.Services
                         sp.Open();
                     }
 
-                    var bcommand = StringOperater.Insstance.StrToHexByte(command);
+                    var bcommand = StringOperater.Instance.StrToHexByte(command);
                     sp.Write(bcommand, 0, bcommand.Length);
 
                     // The first reply bytes are awaited for about 200 ms plus up to 12 polls of

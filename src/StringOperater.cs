@@ -9,7 +9,7 @@ namespace Infrastructure.Services
     /// </summary>
     public class StringOperater
     {
-        public static readonly StringOperater Insstance = new StringOperater();
+        public static readonly StringOperater Instance = new StringOperater();
 
         /// <summary>
         /// Turns a frame written as hex bytes ("05 03 4E 21 00 06") into its bytes and appends the

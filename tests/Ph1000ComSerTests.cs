@@ -37,7 +37,7 @@ namespace PH1000.Tests
         [Fact]
         public void GenerateCrcbAppendsTheModbusCrcLowByteFirst()
         {
-            Assert.Equal(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCD }, StringOperater.Insstance.GenerateCRCB("01 03 00 00 00 0A"));
+            Assert.Equal(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCD }, StringOperater.Instance.GenerateCRCB("01 03 00 00 00 0A"));
         }
 
         [Fact]
