@@ -181,10 +181,10 @@ namespace PH1000.Services
                     ph1000Model.PF_PCharacteristicCurveVoltPoint =
                    (Convert.ToInt16(parts6[26], 16) * 0.1).ToString(CultureInfo.InvariantCulture);
 
-                    ph1000Model.PowerRecovedevpeed = Convert.ToInt16(parts6[27], 16).ToString();
+                    ph1000Model.PowerRecoverSpeed = Convert.ToInt16(parts6[27], 16).ToString();
                     ph1000Model.OutputQMode = Convert.ToInt16(parts6[30], 16).ToString();
-                    ph1000Model.ActivePowedevetting = Convert.ToInt16(parts6[31], 16).ToString();
-                    ph1000Model.ReactivePowedevetting = Convert.ToInt16(parts6[32], 16).ToString();
+                    ph1000Model.ActivePowerSetting = Convert.ToInt16(parts6[31], 16).ToString();
+                    ph1000Model.ReactivePowerSetting = Convert.ToInt16(parts6[32], 16).ToString();
 
                     ph1000Model.Year = Convert.ToInt16(parts6[40], 16);
                     ph1000Model.Month = Convert.ToInt16(parts6[41], 16);

@@ -40,10 +40,10 @@ namespace Model
         public string Q_UCharacteristicCurveStartPoint { get; set; }
         public string PF_PCharacteristicCurvePowerPoint { get; set; }
         public string PF_PCharacteristicCurveVoltPoint { get; set; }
-        public string PowerRecovedevpeed { get; set; }
+        public string PowerRecoverSpeed { get; set; }
         public string OutputQMode { get; set; }
-        public string ActivePowedevetting { get; set; }
-        public string ReactivePowedevetting { get; set; }
+        public string ActivePowerSetting { get; set; }
+        public string ReactivePowerSetting { get; set; }
         public short Year { get; set; }
         public short Month { get; set; }
         public short Day { get; set; }
