@@ -343,7 +343,7 @@ namespace PH1000.Services
                 }
                 if (string.IsNullOrEmpty(command))
                 {
-                    return $"command is null";
+                    return "command is null";
                 }
                 // Commands go out at the 9600 baud used for polling.
                 using (var sp = new SerialPort(portName, 9600) { RtsEnable = true })
