@@ -18,7 +18,7 @@ namespace PH1000.Services
         /// count, and a CRC is appended. The station ids are put in as two hex digits when the type
         /// is first used, so changing ChargerId or InverterId later does not rebuild these frames.
         /// </summary>
-        private static readonly byte[] ScanStr = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
+        private static readonly byte[] ScanBytes = StringOperater.Instance.GenerateCRCB($"{InverterId:X2} 03 4E 21 00 06");
         private static readonly byte[] Bytes1 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 27 75 00 0B");
         private static readonly byte[] Bytes2 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 3B 61 00 09");
         private static readonly byte[] Bytes3 = StringOperater.Instance.GenerateCRCB($"{ChargerId:X2} 03 3F 5E 00 0A");
@@ -51,7 +51,7 @@ namespace PH1000.Services
                         if (!sp.IsOpen)
                             sp.Open();
 
-                        sp.Write(ScanStr, 0, ScanStr.Length);
+                        sp.Write(ScanBytes, 0, ScanBytes.Length);
 
                         // This checks only that some bytes came back within 200 ms. The reply
                         // content is not checked, so any device that echoes or talks back is
